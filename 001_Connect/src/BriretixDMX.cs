@@ -8,13 +8,13 @@ using System.Threading;
 using System.Diagnostics;
 using System.Management;
 using System.ComponentModel;
-using static Connect.DmxInterface;
+using static Director.DirectorConnect;
 
 
 namespace Connect
 {
     /// <summary>
-    /// Talks to devices over the DMX line through a DmxInterface, framing every request with
+    /// Talks to devices over the DMX line through a DirectorConnect, framing every request with
     /// CreateBriretixDmxPacket and checking replies in ReceivePacket.
     /// </summary>
     public class BriretixDMX
@@ -85,12 +85,12 @@ namespace Connect
 
 
         // This is the class that IO's bytes 
-        public DmxInterface gDI;
+        public Director.DirectorConnect gDI;
 
         /// <summary>
         /// Connects to the dongle at construction, so creating this object opens the interface.
         /// </summary>
-        public BriretixDMX(DmxInterface di)
+        public BriretixDMX(Director.DirectorConnect di)
         {
             gDI = di;
             gDI.ConnectToDongle();

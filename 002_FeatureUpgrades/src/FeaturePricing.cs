@@ -83,7 +83,7 @@ namespace FeatureUpgrades
          * Output: True means the features were read and shown
          * 
          ************************************************************************/
-        public bool ReadFeaturesFromControllerUsingDC(Connect.DmxInterface dc, ucFeatureControls fc)
+        public bool ReadFeaturesFromControllerUsingDC(Director.DirectorConnect dc, ucFeatureControls fc)
         {
             byte[] encryptedString = new byte[0];
 
@@ -98,7 +98,7 @@ namespace FeatureUpgrades
                 return false;
             }
 
-            Connect.DmxInterface.progressUpdate mp = delegate(int percent, string detail) { fc.SetStatus(detail, SystemColors.InactiveCaptionText); };
+            Director.DirectorConnect.progressUpdate mp = delegate(int percent, string detail) { fc.SetStatus(detail, SystemColors.InactiveCaptionText); };
             if (dc.GetSecureUpgradeInfo(mp, ref encryptedString))
             {
                 if (gPkt.LoadEncryptedByteArray(encryptedString))
@@ -236,12 +236,12 @@ namespace FeatureUpgrades
             return false;
         }
 
-        public bool SendUpgradePacketToController(Connect.DmxInterface dc, ucFeatureControls fc)
+        public bool SendUpgradePacketToController(Director.DirectorConnect dc, ucFeatureControls fc)
         {
             byte[] rawData;
             if (gPkt.GetRawByteArray(out rawData))
             {
-                Connect.DmxInterface.progressUpdate mp = delegate(int percent, string detail) { fc.SetStatus(detail, SystemColors.InactiveCaptionText); };
+                Director.DirectorConnect.progressUpdate mp = delegate(int percent, string detail) { fc.SetStatus(detail, SystemColors.InactiveCaptionText); };
                 if (dc.SendUpgradePacket(mp, ref rawData) == true)
                 {
                     // Reads back from the controller, which replaces gPkt with the packet the
@@ -264,7 +264,7 @@ namespace FeatureUpgrades
             return false;
         }
 
-        public bool RequestInstantUpgrade(Connect.DmxInterface dc, ucFeatureControls cuo, string upgradeCode = null)
+        public bool RequestInstantUpgrade(Director.DirectorConnect dc, ucFeatureControls cuo, string upgradeCode = null)
         {
             // A null code means a paid instant upgrade; a non-null code redeems credit and must
             // match the 5-5-5 pattern.
@@ -298,7 +298,7 @@ namespace FeatureUpgrades
             cuo.SetStatus("Starting Upgrade ...", SystemColors.InactiveCaptionText);
             // A null interface means the upgrade targets the SD card, so no connection is
             // attempted.
-            if (dc != null && !dc.BriretixDmxDeviceConnected)
+            if (dc != null && !dc.BooBoxConnected)
             {
                 if (!dc.ConnectToBooBox(false, false))
                 {

@@ -43,6 +43,9 @@ namespace Director
         private const byte FL_CMD_WRITE_FILE    = 0x63;
         private const byte FL_CMD_READ_FILE     = 0x64;
 
+        private const byte FL_CMD_GET_SECURE_INFO   = 0x66;
+        private const byte FL_CMD_SECURE_UPGRADE    = 0x67;
+
         //DMX commands
         private const byte DMX_CMD_STOPSOUND    = 0x10;
         private const byte DMX_CMD_FL_SLAVE     = 0x70;
@@ -68,12 +71,17 @@ namespace Director
         bool _RealTimeEnabled = false;
 
         private bool _BooBoxInDMX_SlaveMode = false;
+
+        private byte _SequenceNumber = 0;
         #endregion
 
         #region Properties
         public delegate void DirectorConnectGeneralEvent(object sender);
         public event DirectorConnectGeneralEvent ConnectDisconnected;
         public event DirectorConnectGeneralEvent DeviceDisconnected;
+        public delegate void progressUpdate(int percent, string detail);
+
+        public enum RESPONSE_STATUS { OK, TIMEOUT, NO_ACK, UNDERFLOW, OVERFLOW, ERROR, BAD_INTEGRITY }
 
         public enum enumDeviceState 
         { 
@@ -294,7 +302,8 @@ namespace Director
             
             // Opening always applies the BooBox settings. Call SetupPortForPicoBoo afterwards for
             // the other controller.
-            return SetupPortForBooBox();
+            _ConnectedToDongle = SetupPortForBooBox();
+            return _ConnectedToDongle;
         }
 
         public bool SetupPortForBooBox()
@@ -506,6 +515,58 @@ namespace Director
         }
 
         /// <summary>
+        /// Byte 0 becomes the start code, then the frame goes out as SendDMXBytes sends it.
+        /// </summary>
+        public bool SendDMXFrame(byte[] dataToWrite, int bytesToSend, byte startCode)
+        {
+            dataToWrite[0] = startCode;
+            return SendDMXBytes(ref dataToWrite, bytesToSend);
+        }
+
+        public bool Write(ref byte[] data)
+        {
+            return SendDMXBytes(ref data, data.Length);
+        }
+
+        public void ClearReceiveBuffer()
+        {
+            myFtdiDevice.Purge(FTD2XX_NET.FTDI.FT_PURGE.FT_PURGE_RX);
+            rxBuffer.Clear();
+        }
+
+        /// <summary>
+        /// Polls every 1 ms for up to timeout ms and returns the bytes of the first read.
+        /// </summary>
+        public RESPONSE_STATUS ReceiveBytes(out byte[] rx, int timeout)
+        {
+            uint numBytesInQueue = 0;
+            uint numBytesRead = 0;
+            rx = null;
+
+            for (int i = 0; i < timeout; i++)
+            {
+                if (myFtdiDevice.GetRxBytesAvailable(ref numBytesInQueue) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+                    return RESPONSE_STATUS.ERROR;
+                if (numBytesInQueue > 0)
+                {
+                    rx = new byte[numBytesInQueue];
+                    if (myFtdiDevice.Read(rx, numBytesInQueue, ref numBytesRead) != FTD2XX_NET.FTDI.FT_STATUS.FT_OK)
+                        return RESPONSE_STATUS.ERROR;
+                    return RESPONSE_STATUS.OK;
+                }
+                //check every 1 ms
+                System.Threading.Thread.Sleep(1);
+            }
+            return RESPONSE_STATUS.TIMEOUT;
+        }
+
+        public bool WaitForAck()
+        {
+            byte[] rx;
+            return ReceiveBytes(out rx, 500) == RESPONSE_STATUS.OK && rx[0] == FL_ACK;
+        }
+
+        /// <summary>
         /// Writes raw bytes without a break and without showing a message box on failure.
         /// </summary>
         public bool SendBytes( byte[] data, int count)
@@ -656,6 +717,85 @@ namespace Director
         }
 
 
+
+        /// <summary>
+        /// Sends one Director frame to the BooBox, the mirror of GetPacketFromBuffer: sync byte,
+        /// to, from, sequence number, packet count, command, payload length (LE), payload, CRC (LE)
+        /// and ETX.
+        /// </summary>
+        private bool SendPacket(byte cmd, List<byte> payload)
+        {
+            List<byte> frame = new List<byte> { FL2_BYTE_STX, FL_ADR_BOOSLAVE, FL_ADR_COMPUTER, _SequenceNumber++, 1, cmd, (byte)(payload.Count & 0xff), (byte)(payload.Count >> 8) };
+            frame.AddRange(payload);
+
+            ushort crc = CRC.CRC.CalculateCrc(ref frame, 1, payload.Count + 7);
+            frame.Add((byte)(crc & 0xff));
+            frame.Add((byte)(crc >> 8));
+            frame.Add(FL_ETX);
+
+            return SendBytes(frame.ToArray(), frame.Count);
+        }
+
+        /// <summary>
+        /// False when the BooBox does not answer the command.
+        /// </summary>
+        private bool SendPacketGetResponse(byte cmd, List<byte> payload, out List<byte> rxPkt)
+        {
+            byte rxCmd;
+
+            SendPacket(cmd, payload);
+            return ReceivePacket(out rxCmd, out rxPkt) && rxCmd == cmd;
+        }
+
+        public bool ConnectToBooBox(bool DMX_SlaveMode, bool RealTime)
+        {
+            List<byte> pkt;
+
+            if (DMX_SlaveMode)
+                ActivateSlaveMode();
+
+            if (!SendPacketGetResponse(FL_CMD_IDENTIFY, new List<byte>(), out pkt))
+                return false;
+            ProcessPacket(FL_CMD_IDENTIFY, ref pkt);
+
+            _ConnectedToBooBox = true;
+            _RealTimeEnabled = RealTime;
+            return true;
+        }
+
+        public bool GetSecureUpgradeInfo(progressUpdate progress, ref byte[] info)
+        {
+            List<byte> pkt;
+
+            progress(0, "Reading the features from the controller ...");
+            if (!SendPacketGetResponse(FL_CMD_GET_SECURE_INFO, new List<byte>(), out pkt))
+            {
+                progress(100, "No response from the controller.");
+                return false;
+            }
+            info = pkt.ToArray();
+            progress(100, "Features read from the controller.");
+            return true;
+        }
+
+        public bool SendUpgradePacket(progressUpdate progress, ref byte[] pkt)
+        {
+            List<byte> resp;
+
+            progress(0, "Sending the upgrade to the controller ...");
+            if (!SendPacketGetResponse(FL_CMD_SECURE_UPGRADE, new List<byte>(pkt), out resp))
+            {
+                progress(100, "No response from the controller.");
+                return false;
+            }
+            if (resp.Count != 1 || resp[0] != FL_ACK)
+            {
+                progress(100, "The controller refused the upgrade.");
+                return false;
+            }
+            progress(100, "Upgrade sent to the controller.");
+            return true;
+        }
 
         /// <summary>
         /// Copies reply fields into DevInfo by command. Any other command is ignored.
