@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Connect;
+using Director;
+using FTD2XX_NET;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Director.Tests
+{
+    /// <summary>
+    /// Puts a line file in place for the FTDI stand-in, opens the dongle on it, and answers the
+    /// message boxes that the code shows.
+    /// </summary>
+    static class Bench
+    {
+        public static readonly string Sample = File.ReadAllText("line.txt");
+
+        public static Line Line { get { return FTDI.Equipment; } }
+
+        public static void UseLine(string lineText)
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, lineText);
+            Environment.SetEnvironmentVariable("DIRECTOR_CONNECT_LINE", path);
+        }
+
+        public static DirectorConnect Open(string lineText = null)
+        {
+            UseLine(lineText ?? Sample);
+            DirectorConnect dc = new DirectorConnect();
+            Assert.True(dc.Scan());
+            return dc;
+        }
+
+        public static BriretixDMX Dmx(string lineText = null)
+        {
+            return new BriretixDMX(Open(lineText));
+        }
+
+        public static DmxDevice Device(int i)
+        {
+            return Line.Devices[i];
+        }
+
+        public static BriretixDmxDeviceInfo Info(int i)
+        {
+            return new BriretixDmxDeviceInfo(Device(i).Info());
+        }
+
+        /// <summary>
+        /// Runs the action; each message box that opens meanwhile is answered with the given
+        /// result. Returns "caption: text" of each.
+        /// </summary>
+        public static List<string> Dialogs(Action action, DialogResult answer = DialogResult.OK)
+        {
+            List<string> seen = new List<string>();
+            HashSet<Form> done = new HashSet<Form>();
+            Timer t = new Timer { Interval = 50 };
+            t.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (f.GetType().Name == "MessageBoxForm" && f.Visible && done.Add(f))
+                    {
+                        seen.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
+                        f.DialogResult = answer;
+                    }
+                }
+            };
+            t.Start();
+            try
+            {
+                action();
+            }
+            finally
+            {
+                t.Dispose();
+            }
+            return seen;
+        }
+    }
+}
