@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Connect;
 using Director;
@@ -54,14 +56,37 @@ namespace Director.Tests
         }
 
         /// <summary>
-        /// Runs the action; each message box that opens meanwhile is answered with the given
-        /// result. Returns "caption: text" of each.
+        /// Runs the job inside a WinForms message loop, as the program's own forms would, until it
+        /// has ended and no message box is open.
         /// </summary>
-        public static List<string> Dialogs(Action action, DialogResult answer = DialogResult.OK)
+        public static void Loop(Func<Task> job)
+        {
+            Task task = null;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 10 };
+            t.Tick += (s, e) =>
+            {
+                if (task == null)
+                    task = job();
+                else if (task.IsCompleted && !Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "MessageBoxForm"))
+                    Application.ExitThread();
+            };
+            t.Start();
+            Application.Run();
+            t.Dispose();
+            task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Runs the action; each message box that opens meanwhile is answered with the given
+        /// result, and every other open form is handed to the user action. Returns "caption: text"
+        /// of each message box.
+        /// </summary>
+        public static List<string> Dialogs(Action action, DialogResult answer = DialogResult.OK, Action<Form> user = null)
         {
             List<string> seen = new List<string>();
             HashSet<Form> done = new HashSet<Form>();
-            Timer t = new Timer { Interval = 50 };
+            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };
             t.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
@@ -71,6 +96,8 @@ namespace Director.Tests
                         seen.Add(f.Text + ": " + f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f));
                         f.DialogResult = answer;
                     }
+                    else if (user != null && f.GetType().Name != "MessageBoxForm")
+                        user(f);
                 }
             };
             t.Start();
