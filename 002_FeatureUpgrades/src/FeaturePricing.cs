@@ -725,6 +725,12 @@ namespace FeatureUpgrades
             if (ValidateFields(cuo) == false)
                 return;
 
+            if (IsValidEmail(email) == false)
+            {
+                MessageBox.Show("That's not a valid email address.");
+                return;
+            }
+
             //
             // We add the quote which was displayed so we make sure
             // that is what we actually charge for (can't have someone mod the pricing file without us
