@@ -21,6 +21,12 @@ namespace Director.Tests
             Assert.False(dc.Connected);
             Assert.True(dc.ConnectToDongle());
             Assert.True(dc.Connected);
+
+            bool gone = false;
+            dc.ConnectDisconnected += sender => gone = true;
+            Bench.UseLine("# the dongle was unplugged\n");
+            Assert.False(dc.Scan());
+            Assert.True(gone && !dc.Connected);
         }
 
         [Fact]
