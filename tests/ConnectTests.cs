@@ -27,6 +27,16 @@ namespace Director.Tests
             Bench.UseLine("# the dongle was unplugged\n");
             Assert.False(dc.Scan());
             Assert.True(gone && !dc.Connected);
+
+            dc = Bench.Open();
+            dc.ConnectToDongle();
+            Assert.True(dc.DisconnectFromConnect());
+            Assert.False(dc.Connected);
+            gone = false;
+            dc.ConnectDisconnected += sender => gone = true;
+            Bench.UseLine("# the dongle was unplugged\n");
+            Assert.Empty(Bench.Dialogs(() => Assert.False(dc.Scan())));
+            Assert.False(gone);
         }
 
         [Fact]

@@ -254,6 +254,7 @@ namespace Director
                 MessageBox.Show("Failed to disconnect. (error " + ftStatus.ToString() + ")");
                 return false;
             }
+            _ConnectedToDongle = false;
             return true;        
         }
 
