@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,6 +23,51 @@ namespace Director.Tests
     static class Bench
     {
         public static readonly string Sample = File.ReadAllText("line.txt");
+
+        static readonly BlockingCollection<Action> uiJobs = new BlockingCollection<Action>();
+        static readonly Thread ui = StartUi();
+
+        /// <summary>
+        /// The tests' one UI thread for the whole run, as a WinForms program has. It is the only
+        /// one to make a WindowsFormsSynchronizationContext, so what the code posts reaches it.
+        /// </summary>
+        static Thread StartUi()
+        {
+            Thread t = new Thread(() =>
+            {
+                foreach (Action job in uiJobs.GetConsumingEnumerable())
+                    job();
+            });
+            t.IsBackground = true;
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return t;
+        }
+
+        /// <summary>
+        /// Runs the job on the UI thread and hands back its result or its exception.
+        /// </summary>
+        public static T Ui<T>(Func<T> job)
+        {
+            TaskCompletionSource<T> done = new TaskCompletionSource<T>();
+            uiJobs.Add(() =>
+            {
+                try
+                {
+                    done.SetResult(job());
+                }
+                catch (Exception e)
+                {
+                    done.SetException(e);
+                }
+            });
+            return done.Task.GetAwaiter().GetResult();
+        }
+
+        public static void Ui(Action job)
+        {
+            Ui(() => { job(); return true; });
+        }
 
         public static Line Line { get { return FTDI.Equipment; } }
 
@@ -56,11 +102,16 @@ namespace Director.Tests
         }
 
         /// <summary>
-        /// Runs the job inside a WinForms message loop, as the program's own forms would, until it
-        /// has ended and no message box is open.
+        /// Runs the job inside a WinForms message loop on the UI thread, as the program's own forms
+        /// would, until it has ended and no message box is open.
         /// </summary>
         public static void Loop(Func<Task> job)
         {
+            if (Thread.CurrentThread != ui)
+            {
+                Ui(() => Loop(job));
+                return;
+            }
             Task task = null;
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 10 };
@@ -78,12 +129,14 @@ namespace Director.Tests
         }
 
         /// <summary>
-        /// Runs the action; each message box that opens meanwhile is answered with the given
+        /// Runs the action on the UI thread; each message box that opens meanwhile is answered with the given
         /// result, and every other open form is handed to the user action. Returns "caption: text"
         /// of each message box.
         /// </summary>
         public static List<string> Dialogs(Action action, DialogResult answer = DialogResult.OK, Action<Form> user = null)
         {
+            if (Thread.CurrentThread != ui)
+                return Ui(() => Dialogs(action, answer, user));
             List<string> seen = new List<string>();
             HashSet<Form> done = new HashSet<Form>();
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 50 };

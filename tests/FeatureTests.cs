@@ -23,7 +23,7 @@ namespace Director.Tests
         const string Paid = "PAID-ACCOUNT";
         readonly Server server;
         readonly FeaturePricing fp;
-        readonly ucFeatureControls fc = new ucFeatureControls();
+        readonly ucFeatureControls fc = Bench.Ui(() => new ucFeatureControls());
 
         public FeatureTests()
         {
@@ -99,213 +99,252 @@ namespace Director.Tests
         [Fact]
         public void ReadsTheFeaturesFromTheController()
         {
-            DirectorConnect dc = Controller();
-            Assert.True(fp.ReadFeaturesFromControllerUsingDC(dc, fc));
-            Assert.Equal("Device: BooBox", fc.Controls.Find("lblModel", true)[0].Text);
-            Assert.Equal(new byte[] { 8, 0, 0 }, fc.FromByteArray);
-            Assert.Equal(Color.Green, Status.ForeColor);
+            Bench.Ui(() =>
+            {
+                DirectorConnect dc = Controller();
+                Assert.True(fp.ReadFeaturesFromControllerUsingDC(dc, fc));
+                Assert.Equal("Device: BooBox", fc.Controls.Find("lblModel", true)[0].Text);
+                Assert.Equal(new byte[] { 8, 0, 0 }, fc.FromByteArray);
+                Assert.Equal(Color.Green, Status.ForeColor);
 
-            Bench.Line.BooBox.Model = 99;
-            var shown = Bench.Dialogs(() => Assert.False(fp.ReadFeaturesFromControllerUsingDC(dc, fc)));
-            Assert.Equal("Device not Supported: This model does not support feature upgrades.", shown.Single());
+                Bench.Line.BooBox.Model = 99;
+                var shown = Bench.Dialogs(() => Assert.False(fp.ReadFeaturesFromControllerUsingDC(dc, fc)));
+                Assert.Equal("Device not Supported: This model does not support feature upgrades.", shown.Single());
 
-            Bench.Line.BooBox = null;
-            Assert.False(fp.ReadFeaturesFromControllerUsingDC(dc, fc));
-            Assert.Equal(Color.Red, Status.ForeColor);
-            Assert.Equal("No response from the controller.", Status.Text);
+                Bench.Line.BooBox = null;
+                Assert.False(fp.ReadFeaturesFromControllerUsingDC(dc, fc));
+                Assert.Equal(Color.Red, Status.ForeColor);
+                Assert.Equal("No response from the controller.", Status.Text);
+            });
         }
 
         [Fact]
         public void ReadsTheFeaturesFromTheSdCardInfoFile()
         {
-            Controller();
-            byte[] info = Bench.Line.BooBox.SecureInfo();
-            Assert.True(fp.ReadFeaturesFromGetInfoFileOnSD(Sd(info), fc));
-            Assert.Equal(new byte[] { 8, 0, 0 }, fc.FromByteArray);
+            Bench.Ui(() =>
+            {
+                Controller();
+                byte[] info = Bench.Line.BooBox.SecureInfo();
+                Assert.True(fp.ReadFeaturesFromGetInfoFileOnSD(Sd(info), fc));
+                Assert.Equal(new byte[] { 8, 0, 0 }, fc.FromByteArray);
 
-            byte[] notSupported = info.ToArray();
-            notSupported[0] = 0x11;
-            byte[] corrupt = info.ToArray();
-            corrupt[47] = 0;
-            var expected = new[]
-            {
-                Tuple.Create((byte[])null, "File Not Found"), Tuple.Create(new byte[60], "Read Error: The info file is blank."),
-                Tuple.Create(notSupported, "Not Supported"), Tuple.Create(corrupt, "Read Error: Strange."),
-            };
-            foreach (var e in expected)
-            {
-                var shown = Bench.Dialogs(() => Assert.False(fp.ReadFeaturesFromGetInfoFileOnSD(Sd(e.Item1), fc)));
-                Assert.StartsWith(e.Item2, shown.Single());
-            }
+                byte[] notSupported = info.ToArray();
+                notSupported[0] = 0x11;
+                byte[] corrupt = info.ToArray();
+                corrupt[47] = 0;
+                var expected = new[]
+                {
+                    Tuple.Create((byte[])null, "File Not Found"), Tuple.Create(new byte[60], "Read Error: The info file is blank."),
+                    Tuple.Create(notSupported, "Not Supported"), Tuple.Create(corrupt, "Read Error: Strange."),
+                };
+                foreach (var e in expected)
+                {
+                    var shown = Bench.Dialogs(() => Assert.False(fp.ReadFeaturesFromGetInfoFileOnSD(Sd(e.Item1), fc)));
+                    Assert.StartsWith(e.Item2, shown.Single());
+                }
+            });
         }
 
         [Fact]
         public void QuotesADropdownOrCheckboxChangeAfterTheDiscount()
         {
-            Assert.True(fc.SetupForDevice(Prices(), 217, 1, 0, 0));
-            Assert.False(fc.AreFeaturesValid());
-            Dropdowns[0].SelectedIndex = 1;
-            Assert.Equal(36m, fc.QuotedCost);
-            Assert.StartsWith("- 16 Outputs", fc.FeatureText);
-            Assert.Equal(2, fc.Feature1Byte);
-            Assert.Equal("Upgrade Cost: $36.00", Status.Text);
+            Bench.Ui(() =>
+            {
+                Assert.True(fc.SetupForDevice(Prices(), 217, 1, 0, 0));
+                Assert.False(fc.AreFeaturesValid());
+                Dropdowns[0].SelectedIndex = 1;
+                Assert.Equal(36m, fc.QuotedCost);
+                Assert.StartsWith("- 16 Outputs", fc.FeatureText);
+                Assert.Equal(2, fc.Feature1Byte);
+                Assert.Equal("Upgrade Cost: $36.00", Status.Text);
 
-            Assert.True(fc.SetupForDevice(Prices(), 218, 1, 0, 0));
-            CheckBox[] boxes = All(fc).OfType<CheckBox>().ToArray();
-            Assert.False(boxes[0].Enabled);
-            boxes[1].Checked = true;
-            Assert.Equal(27m, fc.QuotedCost);
-            Assert.Equal(5, fc.Feature1Byte);
-            Assert.StartsWith("- Timecode=True,MIDI=True", fc.FeatureText);
+                Assert.True(fc.SetupForDevice(Prices(), 218, 1, 0, 0));
+                CheckBox[] boxes = All(fc).OfType<CheckBox>().ToArray();
+                Assert.False(boxes[0].Enabled);
+                boxes[1].Checked = true;
+                Assert.Equal(27m, fc.QuotedCost);
+                Assert.Equal(5, fc.Feature1Byte);
+                Assert.StartsWith("- Timecode=True,MIDI=True", fc.FeatureText);
+            });
         }
 
         [Fact]
         public void SetFeaturesToSelectsTheBytes()
         {
-            fc.SetupForDevice(Prices(), 210, 8, 0, 0);
-            Assert.True(fc.SetFeaturesTo(8, 2, 0));
-            Assert.Equal(new byte[] { 8, 2, 0 }, fc.ToByteArray);
-            Assert.True(fc.AreFeaturesValid());
-            Assert.False(fc.SetFeaturesTo(8, 0, 1));
+            Bench.Ui(() =>
+            {
+                fc.SetupForDevice(Prices(), 210, 8, 0, 0);
+                Assert.True(fc.SetFeaturesTo(8, 2, 0));
+                Assert.Equal(new byte[] { 8, 2, 0 }, fc.ToByteArray);
+                Assert.True(fc.AreFeaturesValid());
+                Assert.False(fc.SetFeaturesTo(8, 0, 1));
+            });
         }
 
         [Fact]
         public void Model210SecondDropdownNeedsTheFirstAt8()
         {
-            fc.SetupForDevice(Prices(), 210, 8, 0, 0);
-            Assert.True(Dropdowns[1].Enabled);
-            Dropdowns[1].SelectedIndex = 2;
-            Dropdowns[0].SelectedIndex = 1;
-            Assert.False(Dropdowns[1].Enabled);
-            Assert.Equal(new byte[] { 16, 0, 0 }, fc.ToByteArray);
+            Bench.Ui(() =>
+            {
+                fc.SetupForDevice(Prices(), 210, 8, 0, 0);
+                Assert.True(Dropdowns[1].Enabled);
+                Dropdowns[1].SelectedIndex = 2;
+                Dropdowns[0].SelectedIndex = 1;
+                Assert.False(Dropdowns[1].Enabled);
+                Assert.Equal(new byte[] { 16, 0, 0 }, fc.ToByteArray);
+            });
         }
 
         [Fact]
         public void InstantUpgradeOfTheController()
         {
-            server.MarkPaid(Paid);
-            DirectorConnect dc = Controller();
-            fp.ReadFeaturesFromControllerUsingDC(dc, fc);
-            fc.SetFeaturesTo(8, 2, 0);
-            Assert.True(fp.RequestInstantUpgrade(dc, fc));
-            Assert.Equal("Features updated successfully.", Status.Text);
-            Assert.Equal(new byte[] { 8, 2, 0 }, Bench.Line.BooBox.Features);
+            Bench.Ui(() =>
+            {
+                server.MarkPaid(Paid);
+                DirectorConnect dc = Controller();
+                fp.ReadFeaturesFromControllerUsingDC(dc, fc);
+                fc.SetFeaturesTo(8, 2, 0);
+                Assert.True(fp.RequestInstantUpgrade(dc, fc));
+                Assert.Equal("Features updated successfully.", Status.Text);
+                Assert.Equal(new byte[] { 8, 2, 0 }, Bench.Line.BooBox.Features);
+            });
         }
 
         [Fact]
         public void InstantUpgradeToTheSdCard()
         {
-            server.MarkPaid(Paid);
-            Controller();
-            string sd = Sd(Bench.Line.BooBox.SecureInfo());
-            fp.ReadFeaturesFromGetInfoFileOnSD(sd, fc);
-            fc.SetFeaturesTo(16, 0, 0);
-            Assert.True(fp.RequestInstantUpgrade(null, fc));
-            var shown = Bench.Dialogs(() => Assert.True(fp.CopyUpgradePacketToSDCard(sd)));
-            Assert.StartsWith("Success: The upgrade file has been downloaded", shown.Single());
-            Assert.False(File.Exists(sd + "GETINFO.BIN"));
-            Assert.True(Bench.Line.BooBox.ApplyUpgrade(File.ReadAllBytes(sd + "UPGRADE.BIN")));
-            Assert.Equal(new byte[] { 16, 0, 0 }, Bench.Line.BooBox.Features);
+            Bench.Ui(() =>
+            {
+                server.MarkPaid(Paid);
+                Controller();
+                string sd = Sd(Bench.Line.BooBox.SecureInfo());
+                fp.ReadFeaturesFromGetInfoFileOnSD(sd, fc);
+                fc.SetFeaturesTo(16, 0, 0);
+                Assert.True(fp.RequestInstantUpgrade(null, fc));
+                var shown = Bench.Dialogs(() => Assert.True(fp.CopyUpgradePacketToSDCard(sd)));
+                Assert.StartsWith("Success: The upgrade file has been downloaded", shown.Single());
+                Assert.False(File.Exists(sd + "GETINFO.BIN"));
+                Assert.True(Bench.Line.BooBox.ApplyUpgrade(File.ReadAllBytes(sd + "UPGRADE.BIN")));
+                Assert.Equal(new byte[] { 16, 0, 0 }, Bench.Line.BooBox.Features);
+            });
         }
 
         [Fact]
         public void InstantUpgradeIsRefusedUnpaid()
         {
-            DirectorConnect dc = Controller();
-            fp.ReadFeaturesFromControllerUsingDC(dc, fc);
-            fc.SetFeaturesTo(8, 1, 0);
-            var shown = Bench.Dialogs(() => Assert.False(fp.RequestInstantUpgrade(dc, fc)));
-            Assert.StartsWith("Error: Error:\r\nMessage: No payment", shown.Single());
-            Assert.Equal("Features update error.", Status.Text);
-            Assert.Equal(new byte[] { 8, 0, 0 }, Bench.Line.BooBox.Features);
+            Bench.Ui(() =>
+            {
+                DirectorConnect dc = Controller();
+                fp.ReadFeaturesFromControllerUsingDC(dc, fc);
+                fc.SetFeaturesTo(8, 1, 0);
+                var shown = Bench.Dialogs(() => Assert.False(fp.RequestInstantUpgrade(dc, fc)));
+                Assert.StartsWith("Error: Error:\r\nMessage: No payment", shown.Single());
+                Assert.Equal("Features update error.", Status.Text);
+                Assert.Equal(new byte[] { 8, 0, 0 }, Bench.Line.BooBox.Features);
+            });
         }
 
         [Fact]
         public void InstantUpgradeByUpgradeCodeSpendsItsCredit()
         {
-            server.GiveCredit("AB12C-3DE4F-5GH6J", 60);
-            DirectorConnect dc = Controller();
-            fp.ReadFeaturesFromControllerUsingDC(dc, fc);
-            fc.SetFeaturesTo(8, 1, 0);
-            var shown = Bench.Dialogs(() => Assert.True(fp.RequestInstantUpgrade(dc, fc, "AB12C-3DE4F-5GH6J")));
-            Assert.Contains("still $6.00 of upgrade credit remaining", shown.Single());
-            Assert.Equal(new byte[] { 8, 1, 0 }, Bench.Line.BooBox.Features);
+            Bench.Ui(() =>
+            {
+                server.GiveCredit("AB12C-3DE4F-5GH6J", 60);
+                DirectorConnect dc = Controller();
+                fp.ReadFeaturesFromControllerUsingDC(dc, fc);
+                fc.SetFeaturesTo(8, 1, 0);
+                var shown = Bench.Dialogs(() => Assert.True(fp.RequestInstantUpgrade(dc, fc, "AB12C-3DE4F-5GH6J")));
+                Assert.Contains("still $6.00 of upgrade credit remaining", shown.Single());
+                Assert.Equal(new byte[] { 8, 1, 0 }, Bench.Line.BooBox.Features);
 
-            fc.SetFeaturesTo(8, 2, 0);
-            shown = Bench.Dialogs(() => Assert.False(fp.RequestInstantUpgrade(dc, fc, "AB12C-3DE4F-5GH6J")));
-            Assert.Equal("Error: That upgrade code does not have enough credit for the upgrade you are requesting.", shown.Single());
+                fc.SetFeaturesTo(8, 2, 0);
+                shown = Bench.Dialogs(() => Assert.False(fp.RequestInstantUpgrade(dc, fc, "AB12C-3DE4F-5GH6J")));
+                Assert.Equal("Error: That upgrade code does not have enough credit for the upgrade you are requesting.", shown.Single());
+            });
         }
 
         [Fact]
         public void InstantUpgradeChecksBeforeAsking()
         {
-            fc.SetupForDevice(Prices(), 210, 8, 0, 0);
-            fc.SetFeaturesTo(8, 1, 0);
-            Assert.Equal(": Please enter the upgrade code that was emailed to you.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc, "")).Single());
-            Assert.Equal(": That's not a valid upgrade code.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc, "AB12C3DE4F5GH6J")).Single());
-            Assert.Equal(": You must run Get Info first.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc)).Single());
+            Bench.Ui(() =>
+            {
+                fc.SetupForDevice(Prices(), 210, 8, 0, 0);
+                fc.SetFeaturesTo(8, 1, 0);
+                Assert.Equal(": Please enter the upgrade code that was emailed to you.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc, "")).Single());
+                Assert.Equal(": That's not a valid upgrade code.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc, "AB12C3DE4F5GH6J")).Single());
+                Assert.Equal(": You must run Get Info first.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc)).Single());
 
-            fp.ReadFeaturesFromControllerUsingDC(Controller(), fc);
-            Assert.StartsWith("Option Error: You haven't selected any upgrades.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc)).Single());
+                fp.ReadFeaturesFromControllerUsingDC(Controller(), fc);
+                Assert.StartsWith("Option Error: You haven't selected any upgrades.", Bench.Dialogs(() => fp.RequestInstantUpgrade(null, fc)).Single());
+            });
         }
 
         [Fact]
         public void FetchesAnUpgradeByItsCodeAndAppliesIt()
         {
-            server.MarkPaid(Paid);
-            DirectorConnect dc = Controller();
-            string sd = Sd(Bench.Line.BooBox.SecureInfo());
-            fp.ReadFeaturesFromGetInfoFileOnSD(sd, fc);
-            fc.SetFeaturesTo(8, 2, 0);
-            fp.RequestInstantUpgrade(null, fc);
-            Bench.Dialogs(() => fp.CopyUpgradePacketToSDCard(sd));
-            string packet = BitConverter.ToString(File.ReadAllBytes(sd + "UPGRADE.BIN")).Replace("-", "");
+            Bench.Ui(() =>
+            {
+                server.MarkPaid(Paid);
+                DirectorConnect dc = Controller();
+                string sd = Sd(Bench.Line.BooBox.SecureInfo());
+                fp.ReadFeaturesFromGetInfoFileOnSD(sd, fc);
+                fc.SetFeaturesTo(8, 2, 0);
+                fp.RequestInstantUpgrade(null, fc);
+                Bench.Dialogs(() => fp.CopyUpgradePacketToSDCard(sd));
+                string packet = BitConverter.ToString(File.ReadAllBytes(sd + "UPGRADE.BIN")).Replace("-", "");
 
-            FeaturePricing other = new FeaturePricing(server.Url, Paid);
-            Assert.True(other.FetchUpgradeCodeFromServer(packet));
-            Assert.True(other.FetchUpgradeCodeFromServer(fp.RetryCode));
-            Assert.True(other.SendUpgradePacketToController(dc, fc));
-            Assert.Equal(new byte[] { 8, 2, 0 }, Bench.Line.BooBox.Features);
+                FeaturePricing other = new FeaturePricing(server.Url, Paid);
+                Assert.True(other.FetchUpgradeCodeFromServer(packet));
+                Assert.True(other.FetchUpgradeCodeFromServer(fp.RetryCode));
+                Assert.True(other.SendUpgradePacketToController(dc, fc));
+                Assert.Equal(new byte[] { 8, 2, 0 }, Bench.Line.BooBox.Features);
 
-            Assert.Equal("Error: Invalid Upgrade Code", Bench.Dialogs(() => Assert.False(other.FetchUpgradeCodeFromServer("12345"))).Single());
-            Assert.Equal("Error: That code is invalid or your order has not been processed yet.", Bench.Dialogs(() => Assert.False(other.FetchUpgradeCodeFromServer("00D2010000"))).Single());
+                Assert.Equal("Error: Invalid Upgrade Code", Bench.Dialogs(() => Assert.False(other.FetchUpgradeCodeFromServer("12345"))).Single());
+                Assert.Equal("Error: That code is invalid or your order has not been processed yet.", Bench.Dialogs(() => Assert.False(other.FetchUpgradeCodeFromServer("00D2010000"))).Single());
+            });
         }
 
         [Fact]
         public void RequestsAQuoteByEmail()
         {
-            fp.ReadFeaturesFromControllerUsingDC(Controller(), fc);
-            fc.SetFeaturesTo(8, 1, 0);
-            Assert.StartsWith("Success: Your quote submission was successful.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show@example.com")).Single());
-            Assert.Equal(": That's not a valid email address.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show.example.com")).Single());
+            Bench.Ui(() =>
+            {
+                fp.ReadFeaturesFromControllerUsingDC(Controller(), fc);
+                fc.SetFeaturesTo(8, 1, 0);
+                Assert.StartsWith("Success: Your quote submission was successful.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show@example.com")).Single());
+                Assert.Equal(": That's not a valid email address.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show.example.com")).Single());
+            });
         }
 
         [Fact]
         public void PurchaseOpensTheShopWithTheQuote()
         {
-            fc.SetupForDevice(Prices(), 217, 0, 0, 0);
-            fc.SetFeaturesTo(2, 0, 0);
+            Bench.Ui(() =>
+            {
+                fc.SetupForDevice(Prices(), 217, 0, 0, 0);
+                fc.SetFeaturesTo(2, 0, 0);
 
-            // Mono runs a URL as a command found on PATH; this stand-in browser notes that it ran.
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            string browser = dir + "/https:/www.shop.example/feature-upgrade-code.html?fua=81.00";
-            Directory.CreateDirectory(Path.GetDirectoryName(browser));
-            File.WriteAllText(browser, "#!/bin/sh\ntouch \"$0.opened\"\n");
-            System.Diagnostics.Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
-            try
-            {
-                var shown = Bench.Dialogs(() => fp.PurchaseUpgradeCode(fc), DialogResult.Yes);
-                Assert.StartsWith("Confirmation: You'll now be taken to our website", shown.Single());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("PATH", path);
-            }
-            for (int i = 0; i < 50 && !File.Exists(browser + ".opened"); i++)
-                System.Threading.Thread.Sleep(100);
-            Assert.True(File.Exists(browser + ".opened"));
+                // Mono runs a URL as a command found on PATH; this stand-in browser notes that it ran.
+                string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                string browser = dir + "/https:/www.shop.example/feature-upgrade-code.html?fua=81.00";
+                Directory.CreateDirectory(Path.GetDirectoryName(browser));
+                File.WriteAllText(browser, "#!/bin/sh\ntouch \"$0.opened\"\n");
+                System.Diagnostics.Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
+                string path = Environment.GetEnvironmentVariable("PATH");
+                Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+                try
+                {
+                    var shown = Bench.Dialogs(() => fp.PurchaseUpgradeCode(fc), DialogResult.Yes);
+                    Assert.StartsWith("Confirmation: You'll now be taken to our website", shown.Single());
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
+                for (int i = 0; i < 50 && !File.Exists(browser + ".opened"); i++)
+                    System.Threading.Thread.Sleep(100);
+                Assert.True(File.Exists(browser + ".opened"));
+            });
         }
 
         [Fact]
