@@ -129,9 +129,9 @@ namespace Director.Tests
         }
 
         /// <summary>
-        /// Runs the action on the UI thread; each message box that opens meanwhile is answered with the given
-        /// result, and every other open form is handed to the user action. Returns "caption: text"
-        /// of each message box.
+        /// Runs the action on the UI thread; each message box that opens meanwhile is answered with
+        /// the given result, and every other open form is handed to the user action. Returns
+        /// "caption: text" of each message box.
         /// </summary>
         public static List<string> Dialogs(Action action, DialogResult answer = DialogResult.OK, Action<Form> user = null)
         {
