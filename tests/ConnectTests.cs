@@ -94,6 +94,10 @@ namespace Director.Tests
             Assert.Equal(new[] { 1, 2, -1 }, resp.Devices.Select(d => d.Position));
             Assert.Equal(new[] { 1, 9, 20 }, resp.Devices.Select(d => d.DMXAddress));
             Assert.True(Bench.Device(2).Muted);
+
+            string late = Bench.Sample.Replace("chain=no", "chain=no muteack=no") + "device model=220 serial=001A2B3C4D80 address=30\n";
+            resp = await Bench.Dmx(late).DetectBriretixDmxDevices();
+            Assert.Equal(4, resp.Devices.Count);
         }
 
         [Fact]

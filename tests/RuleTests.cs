@@ -97,7 +97,7 @@ namespace Director.Tests
             Assert.Equal(new object[] { -1, -1, false, true }, new object[] { loader.DMXAddress, loader.DMXFootprint, loader.isMasterDevice, loader.InBootLoader });
 
             Assert.Throws<Exception>(() => loader.LoadBytes(new byte[] { 3 }.Concat(head).ToArray()));
-            Assert.True(loader.InBootLoader == false && loader.Layout == 129);
+            Assert.True(loader.InBootLoader && loader.Layout == 129);
         }
 
         [Fact]

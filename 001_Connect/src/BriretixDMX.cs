@@ -908,8 +908,9 @@ namespace Connect
                     rs = SendPacketGetResponse(ref pkt, out byte[] ignoreresp);
                     if (rs == RESPONSE_STATUS.TIMEOUT)
                     {
-                        // a timeout is accepted here.  The device may be in APP mode and ignore the mute command,
+                        // a timeout is accepted here, and the search goes on.  The device may be in APP mode and ignore the mute command,
                         // the command may have been corrupted so it was not heard in full, or the device may have powered down
+                        rs = RESPONSE_STATUS.OK;
                     }
                     else if (rs !=  RESPONSE_STATUS.OK)
                     {

@@ -22,7 +22,7 @@ namespace Connect
 
 		/// <summary>
 		/// Layout byte 1 or 2 means application firmware, 129 means the boot loader; any other
-		/// value throws and leaves the previous parser in place.
+		/// value throws and leaves the previous parser and its loader flag in place.
 		/// </summary>
 		public void LoadBytes(byte[] bytes)
 		{
@@ -37,7 +37,11 @@ namespace Connect
 				ourDevInfo = new DeviceInfoLoaderV1(bytes);
 				InBootLoader = true;
 			}
-			else throw new Exception("Invalid DeviceInfo Layout Byte");
+			else
+			{
+				InBootLoader = ourDevInfo is DeviceInfoLoaderV1;
+				throw new Exception("Invalid DeviceInfo Layout Byte");
+			}
 			
 		}
 

@@ -165,11 +165,12 @@ namespace Connect
             {
                 gSig = new byte[16];
 
-                FileStream fs = new FileStream(firmfile, FileMode.Open, FileAccess.Read);
-                // The signature is the last 16 bytes; for a file shorter than that, Seek throws.
-                fs.Seek(-16, SeekOrigin.End);
-                fs.Read(gSig, 0, 16);
-                fs.Close();
+                using (FileStream fs = new FileStream(firmfile, FileMode.Open, FileAccess.Read))
+                {
+                    // The signature is the last 16 bytes; for a file shorter than that, Seek throws.
+                    fs.Seek(-16, SeekOrigin.End);
+                    fs.Read(gSig, 0, 16);
+                }
 
                 // BitConverter reads the marker in host byte order, so the file stores 55 1A
                 // little-endian.
