@@ -186,7 +186,10 @@ namespace Director.Tests
         {
             Bench.Ui(() =>
             {
+                var shown = Bench.Dialogs(() => Assert.False(fc.SetupForDevice(Prices(), 210, 8, 5, 0)));
+                Assert.Equal("Error: Can't set the current feature.", shown.Single());
                 fc.SetupForDevice(Prices(), 210, 8, 0, 0);
+                Assert.True(Dropdowns[1].Parent.Top > Dropdowns[0].Parent.Top);
                 Assert.True(Dropdowns[1].Enabled);
                 Dropdowns[1].SelectedIndex = 2;
                 Dropdowns[0].SelectedIndex = 1;
@@ -313,6 +316,7 @@ namespace Director.Tests
                 fc.SetFeaturesTo(8, 1, 0);
                 Assert.StartsWith("Success: Your quote submission was successful.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show@example.com")).Single());
                 Assert.Equal(": That's not a valid email address.", Bench.Dialogs(() => fp.RequestUpgradeByEmail(fc, "show.example.com")).Single());
+                Assert.Equal(": You must run Get Info first.", Bench.Dialogs(() => new FeaturePricing(server.Url, Paid).RequestUpgradeByEmail(fc, "show@example.com")).Single());
             });
         }
 

@@ -157,11 +157,12 @@ namespace FeatureUpgrades
             switch (gPkt.LoadEncryptedFile(pathToFile))
             {
                 case SecurePacket.ValidateResult.OK:
-                    // The setup result is ignored here, unlike the controller path, so an unknown
-                    // model still reports success.
-                    fc.SetupForDevice(gFP, gPkt.Info_DeviceModel, gPkt.Info_Feature1, gPkt.Info_Feature2, gPkt.Info_Feature3);
-                    fc.SetStatus("The current features this device has are shown below.", Color.Green);
-                    return true;
+                    if (fc.SetupForDevice(gFP, gPkt.Info_DeviceModel, gPkt.Info_Feature1, gPkt.Info_Feature2, gPkt.Info_Feature3))
+                    {
+                        fc.SetStatus("The current features this device has are shown below.", Color.Green);
+                        return true;
+                    }
+                    break;
                 case SecurePacket.ValidateResult.BLANK:
                     MessageBox.Show("The info file is blank.  Please put it back in the controller.  Be sure to let the PLAY light finish blinking before you remove the SD card.", "Read Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     break;
@@ -511,10 +512,10 @@ namespace FeatureUpgrades
                 {
                     // Open existing file for reading
                     XmlSerializer deserializer = new XmlSerializer(typeof(FeaturePrices));
-                    // The reader is not closed if deserialization throws.
-                    TextReader textReader = new StreamReader(filePath);
-                    fp = (FeaturePrices)deserializer.Deserialize(textReader);
-                    textReader.Close();
+                    using (TextReader textReader = new StreamReader(filePath))
+                    {
+                        fp = (FeaturePrices)deserializer.Deserialize(textReader);
+                    }
                 }
                 catch (Exception)
                 {
@@ -660,6 +661,7 @@ namespace FeatureUpgrades
                 Stream receiveStream = response.GetResponseStream();
                 StreamReader readStream = new StreamReader(receiveStream);
                 string resultString = readStream.ReadToEnd();
+                response.Close();
 
                 // Load it up in an XML doc
                 xmlDoc = new XmlDocument();
@@ -692,6 +694,7 @@ namespace FeatureUpgrades
                 }
                 return true;
             }
+            response.Close();
             return false;
         }
 
@@ -731,6 +734,12 @@ namespace FeatureUpgrades
                 return;
             }
 
+            if (gPkt == null || gPkt.Info_DeviceModel == 0)
+            {
+                MessageBox.Show("You must run Get Info first.");
+                return;
+            }
+
             //
             // We add the quote which was displayed so we make sure
             // that is what we actually charge for (can't have someone mod the pricing file without us
@@ -745,7 +754,6 @@ namespace FeatureUpgrades
             requestXml += "      <Email>" + email + "</Email>\r\n";
             requestXml += "    </From>\r\n";
             requestXml += "    <Quote>" + cuo.QuotedCost.ToString() + "</Quote>";
-            // Needs gPkt from a prior Get Info; it is not checked for null here.
             requestXml += "    <GetInfoFile>" + gPkt.GetRawDataAsHexString() + "</GetInfoFile>\r\n";
             requestXml += "    <UpgradeTo>\r\n";
             requestXml += "      <Text>" + cuo.FeatureText + "</Text>\r\n";
@@ -791,11 +799,14 @@ namespace FeatureUpgrades
                     File.Delete(gDrivePath + "GETINFO.BIN");
                 }
 
-                // A false save shows nothing yet still returns true; only an exception reports
-                // failure.
+                // A false save is reported like an exception, with the retry code.
                 if (gPkt.SaveToBinaryFile(gDrivePath + "UPGRADE.BIN"))
                 {
                     MessageBox.Show("The upgrade file has been downloaded and copied to the SD card.  Eject the SD card and insert it into the controller to apply the upgrade.  After a few seconds the controller will have the new features and the SD card can be removed.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+                else
+                {
+                    throw new IOException("UPGRADE.BIN was not saved.");
                 }
             }
             catch (Exception)

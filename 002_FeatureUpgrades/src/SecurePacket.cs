@@ -189,6 +189,7 @@ namespace FeatureUpgrades
         {
             FileStream f = new FileStream(filename, FileMode.Open, FileAccess.Read);
 
+            Array.Clear(raw_data, 0, raw_data.Length);
             f.Read(raw_data, 0, raw_data.Length);
             f.Close();
 
@@ -198,8 +199,15 @@ namespace FeatureUpgrades
         {
             int numChars = hex.Length;
             byte[] bytes = new byte[numChars / 2];
-            for (int i = 0; i < numChars; i += 2)
-                bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+            try
+            {
+                for (int i = 0; i < numChars; i += 2)
+                    bytes[i / 2] = Convert.ToByte(hex.Substring(i, 2), 16);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
 
             if (bytes.Length != RAW_DATA_SIZE)
                 return false;
@@ -230,7 +238,7 @@ namespace FeatureUpgrades
 
         public bool SaveToBinaryFile(string filename)
         {
-            FileStream f = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream f = new FileStream(filename, FileMode.Create, FileAccess.Write);
 
             f.Write(raw_data, 0, RAW_DATA_SIZE);
             f.Close();
@@ -270,7 +278,7 @@ namespace FeatureUpgrades
             if (!gEncrypted)
                 Encrypt();
 
-            FileStream f = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write);
+            FileStream f = new FileStream(filename, FileMode.Create, FileAccess.Write);
 
             f.Write(raw_data, 0, raw_data.Length);
             f.Close();

@@ -99,6 +99,8 @@ namespace FeatureUpgrades
             gFromText = "NOT READ";
             tlp.RowStyles.Clear();
             tlp.RowCount = 0;
+            for (int i = tlp.Controls.Count - 1; i >= 0; i--)
+                tlp.Controls[i].Dispose();
             tlp.Controls.Clear();
             lblModel.Text = "";
             lblModel.Refresh();
@@ -146,7 +148,8 @@ namespace FeatureUpgrades
                 if (CalcCostAndToByte(i))
                 {
                     retail += gCosts[i];
-                    gAllFeatureText += "- " + gFeatureTexts[i] + "\r\n";
+                    if (gFeatureTexts[i] != null)
+                        gAllFeatureText += "- " + gFeatureTexts[i] + "\r\n";
                 }
                 else
                 {
@@ -283,6 +286,7 @@ namespace FeatureUpgrades
                 CreateControlsForFeatureByte(gDev.Feature3, f3, 2) == false)
             {
                 Clear();
+                tlp.ResumeLayout(true);
                 return false;
             }
 
