@@ -244,7 +244,7 @@ namespace Connect
         /// </summary>
         private RESPONSE_STATUS ReceivePacket(out byte[] response, byte forCommand)
         {
-            Byte[] response2 = null;
+            Byte[] frame = null;
             response = null;
             int timeout = 50;
 
@@ -255,7 +255,7 @@ namespace Connect
                 timeout = 150;       // allow enough time for the response
             }
 
-            var status = gDI.ReceiveBytes(out response2, timeout);
+            var status = gDI.ReceiveBytes(out frame, timeout);
             if (status != RESPONSE_STATUS.OK)
             {
                 return status;
@@ -267,40 +267,40 @@ namespace Connect
                 (forCommand == PKT_CMD_REBOOT_BRIRETIX_SN_IF_IN_APP + 1)
                 )
             {
-                if ((response2.Length == 1) && (response2[0] == PKT_ACK))
+                if ((frame.Length == 1) && (frame[0] == PKT_ACK))
                 {
                     return RESPONSE_STATUS.OK;
                 }
             }
 
-            if (response2.Length < 7) return RESPONSE_STATUS.UNDERFLOW;
+            if (frame.Length < 7) return RESPONSE_STATUS.UNDERFLOW;
 
-            if ((response2[0] != PKT_RESPONSE_STX) || (response2[response2.Length - 1] != PKT_ETX)) return RESPONSE_STATUS.ERROR;
+            if ((frame[0] != PKT_RESPONSE_STX) || (frame[frame.Length - 1] != PKT_ETX)) return RESPONSE_STATUS.ERROR;
 
-            if (response2[1] != forCommand) return RESPONSE_STATUS.ERROR;
+            if (frame[1] != forCommand) return RESPONSE_STATUS.ERROR;
 
             // The length is read with BitConverter, which takes the host byte order; on the
             // little-endian Windows targets this matches the LE length field.
-            UInt16 rxLen = BitConverter.ToUInt16(response2, 2);
+            UInt16 rxLen = BitConverter.ToUInt16(frame, 2);
 
             // The length must equal the frame size minus 6 framing bytes; a shorter claim is
             // UNDERFLOW and a longer one OVERFLOW.
-            if (rxLen < (response2.Length - 6)) return RESPONSE_STATUS.UNDERFLOW;
+            if (rxLen < (frame.Length - 6)) return RESPONSE_STATUS.UNDERFLOW;
 
-            if (rxLen > (response2.Length - 6)) return RESPONSE_STATUS.OVERFLOW;
+            if (rxLen > (frame.Length - 6)) return RESPONSE_STATUS.OVERFLOW;
 
             // Unlike the request, the reply checksum also covers the length bytes: everything from
             // the command byte up to the checksum byte.
             byte cs = 0;
 
-            for (int i = 1; i < response2.Length - 2; i++)
+            for (int i = 1; i < frame.Length - 2; i++)
             {
-                cs = (byte)(cs + response2[i]);
+                cs = (byte)(cs + frame[i]);
             }
 
-            if (response2[response2.Length - 2] != cs) return RESPONSE_STATUS.BAD_INTEGRITY;
+            if (frame[frame.Length - 2] != cs) return RESPONSE_STATUS.BAD_INTEGRITY;
 
-            response = response2.Skip(4).Take(rxLen).ToArray();
+            response = frame.Skip(4).Take(rxLen).ToArray();
             return RESPONSE_STATUS.OK;
         }
 
@@ -571,8 +571,8 @@ namespace Connect
 
             var progressIndicator = new Progress<ProgressType>(prog =>
             {
-                // 101 marks one-way completion and needs no OK message; 100 asks the user to press
-                // OK so the devices can boot.
+                // 101 marks completion in ACK mode and needs no OK message; 100 asks the user to
+                // press OK so the devices can boot.
                 if (prog.Value == 101)
                 {
                     updateComplete = true;
@@ -615,17 +615,17 @@ namespace Connect
             byte[] pkt;
             List<byte> pl;
 
-            bool oneWayMode = false;
+            bool ackMode = false;
             byte cmd = PKT_CMD_UPLOAD_FIRMWARE_BLOCK;
             ProgressResultType prt = ProgressResultType.Success;
 
-            // The one-way (+1) upload command is used only when a target device is known and the
+            // The ACK (+1) upload command is used only when a target device is known and the
             // loader supports serial TX; then each block waits for an ACK.
             if (part.SupportsSerialTx && (devInfo != null))
             {
 
                 cmd++;
-                oneWayMode = true;
+                ackMode = true;
             }
 
             if (devInfo != null)
@@ -698,7 +698,7 @@ namespace Connect
                     }
                 }
 
-                if (oneWayMode)
+                if (ackMode)
                 {
                     gDI.ClearReceiveBuffer();
                 }
@@ -719,7 +719,7 @@ namespace Connect
                     break;
                 }
 
-                if (oneWayMode)
+                if (ackMode)
                 {
                     if (gDI.WaitForAck() == false)
                     {
@@ -751,7 +751,7 @@ namespace Connect
 
             if (prt == ProgressResultType.Success)
             {
-                if (!oneWayMode)
+                if (!ackMode)
                 {
                     progress.Report(new ProgressType(100));
                     // Keeps sending the sit-idle command until the user presses OK or Cancel.

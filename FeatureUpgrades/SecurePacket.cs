@@ -146,7 +146,7 @@ namespace FeatureUpgrades
         {
             get { return BitConverter.ToUInt16(raw_data, 52); }
         }
-        public string Info_rmwareVersionString
+        public string Info_FirmwareVersionString
         {
             get { return String.Format("{0:X}.{1:X}", raw_data[53], raw_data[52]); }
         }
