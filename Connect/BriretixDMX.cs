@@ -584,7 +584,7 @@ namespace Connect
                 }
                 else if (prog.Value > 0)
                 {
-                    fp.UpdateProgress((int)prog.Value, "Updating firmware ...");
+                    fp.UpdateProgress(prog.Value, "Updating firmware ...");
                 }
 
                 if (prog.Result == ProgressResultType.Timeout)
@@ -755,7 +755,7 @@ namespace Connect
                 {
                     progress.Report(new ProgressType(100));
                     // Keeps sending the sit-idle command until the user presses OK or Cancel.
-                    pkt = CreateBriretixDmxPacket(0, null);
+                    pkt = CreateBriretixDmxPacket(PKT_CMD_SIT_IDLE_AFTER_ACTIVATION, null);
                     do
                     {
                         Thread.Sleep(100);
@@ -797,9 +797,6 @@ namespace Connect
         /// </summary>
         public async Task<DEVICE_SCAN_RESPONSE> DetectBriretixDmxDevices(deviceFoundDelegate devFound = null, bool DetectMasterOnly = false)
         {
-
-            Stopwatch sw = new Stopwatch();
-
             // Hardware setup and real-time output shutdown need the short pauses before the detect
             // reset.
             gDI.ConnectToBooBox(true, false);
@@ -886,13 +883,10 @@ namespace Connect
 
                 pkt = CreateBriretixDmxPacket(PKT_CMD_DETECT_AFTER_DELAY, payload);
 
-                sw.Restart();
                 rs = SendPacketGetResponse(ref pkt, out resp);
 
                 if (rs == RESPONSE_STATUS.OK)
                 {
-                    var t = sw.Elapsed;
-
                     BriretixDmxDeviceInfo info = new BriretixDmxDeviceInfo();
                     info.LoadBytes(resp);
                     detected++;

@@ -479,7 +479,7 @@ namespace Director
             // A short frame in which channel 1 carries the command and the other channels are 0.
             byte[] buffer = new byte[10];
 
-            buffer[1] = (byte)cmd;
+            buffer[1] = cmd;
             return SendDMXFrame(ref buffer);
         }
 
@@ -701,10 +701,6 @@ namespace Director
                 // begin inside the bytes just rejected.
                 rxBuffer.RemoveAt(0);
             }
-            byte addr_to        = rxBuffer[1];
-            byte addr_from      = rxBuffer[2];
-            byte sequenceNum    = rxBuffer[3];
-            byte totalPackets   = rxBuffer[4];
             cmd = rxBuffer[5];
             // With an empty payload, goodPacket is left as the empty list the caller passed in.
             if (dataLen > 0)

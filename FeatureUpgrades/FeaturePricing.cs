@@ -542,7 +542,7 @@ namespace FeatureUpgrades
             FeaturePrices.Device device = new FeaturePrices.Device();
             // Sample entry only, to show the file layout; model 217 with one dropdown byte whose
             // single option costs nothing.
-            device.Model = (UInt32)217;
+            device.Model = 217;
             device.Feature1 = new FeaturePrices.FeatureByte();
             device.Feature1.Label = "Outputs";
             device.Feature1.Type = "Dropdown";
